@@ -1,0 +1,1 @@
+lIGPhy2BSVFAkw8gfG4sElU+vEjxXqClsbJWAB3Si73ror9uiEri/HUP4fbDOB+3wtuTK0WV8DqWylL+Mq3uAA==
