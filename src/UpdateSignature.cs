@@ -409,11 +409,11 @@ namespace JalroLix
 
         private static Pt Add(Pt p, Pt q)
         {
-            BigInteger x1x2y1y2 = ModP(D * p.X * q.X * p.Y * q.Y);
+            BigInteger dx1x2y1y2 = ModP(D * p.X * q.X * p.Y * q.Y);
             // Twisted Edwards addition with a = -1. The same formula serves for doubling and for
             // adding the identity, which Mul relies on.
-            BigInteger x = ModP((p.X * q.Y + p.Y * q.X) * ModInv(BigInteger.One + x1x2y1y2));
-            BigInteger y = ModP((p.Y * q.Y + p.X * q.X) * ModInv(BigInteger.One - x1x2y1y2));
+            BigInteger x = ModP((p.X * q.Y + p.Y * q.X) * ModInv(BigInteger.One + dx1x2y1y2));
+            BigInteger y = ModP((p.Y * q.Y + p.X * q.X) * ModInv(BigInteger.One - dx1x2y1y2));
             return new Pt(x, y);
         }
 
